@@ -1,0 +1,11 @@
+using Crestron.SimplSharp;                          				// For Basic SIMPL# Classes
+using Janus.MessageHandler;
+
+namespace Janus.Comms
+{
+    /// <summary>
+    /// Carries outgoing text as a SimplSharpString for the comms output path.
+    /// </summary>
+    internal delegate void StringParamDelegate(SimplSharpString str);
+
+}

@@ -1,0 +1,11 @@
+using Crestron.SimplSharp;                          				// For Basic SIMPL# Classes
+using Janus.Timer;
+
+namespace Janus.MessageHandler
+{
+    /// <summary>
+    /// Handler told which queued message went unanswered in time.
+    /// </summary>
+    internal delegate void MessageTimedOutDelegate(MessageItem msg);
+
+}
