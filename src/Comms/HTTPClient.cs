@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net.Http;
-using Janus.Caching;
 using Janus.Timer;
 
 namespace Janus.Comms {

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Cryptography;
-using Janus.Caching;
 using Janus.Debug;
 
 namespace Janus.Comms {

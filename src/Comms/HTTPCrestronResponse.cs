@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net.Http;
-using Crestron.SimplSharp.Net.Https;
 
 namespace Janus.Comms {
 	/// <summary>
