@@ -128,14 +128,18 @@ namespace Janus.Comms {
 					} else {
 						// if there is already a session_id param explicitly specified in the cookie header, leave it as it is
 						string cookie = req.Headers["Cookie"];
-						// The session cookie is appended only when session_id is neither the first
-						// cookie nor after a ';'. A "; session_id" with a space is not detected.
-						if(cookie.IndexOf(";session_id=") < 0 && cookie.IndexOf("session_id=") != 0) {
+						// session_id counts as given when it is the first cookie or follows ';' or '; '.
+						if(cookie.IndexOf(";session_id=") < 0 && cookie.IndexOf("; session_id=") < 0 && cookie.IndexOf("session_id=") != 0) {
 							req.Headers["Cookie"] = cookie + ";session_id=" + SessionId;
 						}
 					}
 
 					Debug("Set cookie header for existing session: " + req.Headers["Cookie"]);
+				}
+
+				// The content type from Initialise, unless the request names its own.
+				if(ContentType != null && !req.Headers.ContainsKey("Content-Type")) {
+					req.Headers.Add("Content-Type", ContentType);
 				}
 
 				Verbose("To Fetch: " + req.Url);
