@@ -19,7 +19,8 @@ namespace Janus.Timer
         {
             Stop();
             Running = true;
-            _timer = new System.Threading.Timer(state => Callback(this), null, dueTime, repeatPeriod);
+            // A call already queued when Stop disposes the timer is dropped here.
+            _timer = new System.Threading.Timer(state => { if (Running) Callback(this); }, null, dueTime, repeatPeriod);
         }
 
         public void Stop()
