@@ -67,7 +67,7 @@ class TestServer : IDisposable {
 			case "/digest":
 				if(!DigestValid(req)) {
 					resp.StatusCode = 401;
-					resp.AddHeader("WWW-Authenticate", "Digest realm=\"test\", nonce=\"n0nce\", qop=\"auth\"");
+					resp.AddHeader("WWW-Authenticate", "Digest realm=\"test\", nonce=\"n0nce\", qop=\"auth,auth-int\"");
 					text = "denied";
 				}
 				break;
@@ -81,13 +81,13 @@ class TestServer : IDisposable {
 		resp.Close();
 	}
 
-	// RFC 2617 with qop="auth", for user "user" with password "pass".
+	// RFC 2617 with qop="auth" and the query in the uri, for user "user" with password "pass".
 	static bool DigestValid(HttpListenerRequest req) {
 		string auth = req.Headers["Authorization"];
 		if(auth == null || !auth.StartsWith("Digest "))
 			return false;
 		var p = Regex.Matches(auth, "(\\w+)=\"?([^\",]*)\"?").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
-		string ha1 = Md5("user:test:pass"), ha2 = Md5(req.HttpMethod + ":" + req.Url.AbsolutePath);
+		string ha1 = Md5("user:test:pass"), ha2 = Md5(req.HttpMethod + ":" + req.RawUrl);
 		return p["username"] == "user" && p["response"] == Md5(ha1 + ":n0nce:" + p["nc"] + ":" + p["cnonce"] + ":" + p["qop"] + ":" + ha2);
 	}
 
@@ -169,7 +169,7 @@ public class HTTPClientTests : IDisposable {
 	[Fact]
 	public void DigestChallengeIsAnsweredUnlessTurnedOff() {
 		_client.Initialise("user", "pass");
-		Assert.Equal("GET ", _client.GetRequest(Url + "digest", null));
+		Assert.Equal("GET ", _client.GetRequest(Url + "digest?x=1", null));
 		Assert.Equal(2, _server.Requests.Count);
 
 		_client.AutomaticallyProcessDigest = false;

@@ -39,24 +39,28 @@ namespace Janus.Comms {
 
 			public CrestronClientHTTP() {
 				_httpCommsCleanup.Callback = (AsyncTimer from) => {
-					if(httpClients.Count == 0) {
-						DBG.v($"_httpCommsCleanup.Callback - Stopping Timer No more connections");
-						_httpCommsCleanup.Stop();
-						return;
-					}
+					// Dispatch adds clients from other threads, so the dictionary is only used under
+					// its lock.
+					lock(httpClients) {
+						if(httpClients.Count == 0) {
+							DBG.v($"_httpCommsCleanup.Callback - Stopping Timer No more connections");
+							_httpCommsCleanup.Stop();
+							return;
+						}
 
-					DBG.v($"_httpCommsCleanup.Callback");
+						DBG.v($"_httpCommsCleanup.Callback");
 
-					// Collects the expired entries first so the dictionary is not changed while it
-					// is being enumerated.
-					var toClose = httpClients.Where(c => DateTime.Compare(c.Key, DateTime.Now) <= 0).ToArray();
+						// Collects the expired entries first so the dictionary is not changed while it
+						// is being enumerated.
+						var toClose = httpClients.Where(c => DateTime.Compare(c.Key, DateTime.Now) <= 0).ToArray();
 
-					foreach(var entry in toClose) {
-						DBG.v($"_httpCommsCleanup.Callback - Disposing Connection from {entry.Key}");
+						foreach(var entry in toClose) {
+							DBG.v($"_httpCommsCleanup.Callback - Disposing Connection from {entry.Key}");
 
-						entry.Value.Dispose();
+							entry.Value.Dispose();
 
-						httpClients.Remove(entry.Key);
+							httpClients.Remove(entry.Key);
+						}
 					}
 				};
 			}
@@ -77,14 +81,19 @@ namespace Janus.Comms {
 				client.Timeout = Timeout;
 				client.TimeoutEnabled = TimeoutEnabled;
 
-				if(!_httpCommsCleanup.Running) {
-					DBG.v($"_httpCommsCleanup - Starting");
-					_httpCommsCleanup.CreateTimerWithRepeat(1000, 1000);
-				}
+				lock(httpClients) {
+					if(!_httpCommsCleanup.Running) {
+						DBG.v($"_httpCommsCleanup - Starting");
+						_httpCommsCleanup.CreateTimerWithRepeat(1000, 1000);
+					}
 
-				// Keyed by expiry time, so two clients with the same expiry throw on Add, before
-				// the request is sent.
-				httpClients.Add(DateTime.Now.AddSeconds(client.Timeout), client);
+					// Keyed by expiry time; a client with the same expiry as another is moved on by
+					// a tick.
+					DateTime expiry = DateTime.Now.AddSeconds(client.Timeout);
+					while(httpClients.ContainsKey(expiry))
+						expiry = expiry.AddTicks(1);
+					httpClients.Add(expiry, client);
+				}
 
 				CrestronClientResponseHTTP resp;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Cryptography;
 using Janus.Debug;
@@ -60,7 +61,7 @@ namespace Janus.Comms {
 		/// </summary>
 		protected Dictionary<string, string> GenerateDigestHeaders(HTTPReq req, string realm, string nonce, string qop) {
 			Uri uri = new Uri(req.Url);
-			String path = uri.AbsolutePath;
+			String path = uri.PathAndQuery;
 			var md5 = Crestron.SimplSharp.Cryptography.MD5.Create();
 
 			byte[] userHashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(Username + ":" + realm + ":" + Password));
@@ -193,7 +194,9 @@ namespace Janus.Comms {
 							}
 							authHeader = authHeader.Replace("Digest ", "");
 
-							string[] headerElements = authHeader.Split(',');
+							// Splits on commas outside quotes, so a quoted list such as
+							// qop="auth,auth-int" stays one value.
+							string[] headerElements = Regex.Split(authHeader, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
 							// Each key=value part splits on the first '=' only, so '=' in values
 							// is kept. A part with no '=' or a repeated key throws, and this is
 							// reported as an error.
@@ -205,7 +208,9 @@ namespace Janus.Comms {
 							// is not sent with the new credentials.
 							SessionId = null;
 							req.Headers.Remove("Cookie");
-							req.Headers = GenerateDigestHeaders(req, dict["realm"], dict["nonce"], dict["qop"]);
+							// Only qop "auth" is answered, so it is picked out of a list of options.
+							string qop = dict["qop"].Split(',').Select(q => q.Trim()).Contains("auth") ? "auth" : dict["qop"];
+							req.Headers = GenerateDigestHeaders(req, dict["realm"], dict["nonce"], qop);
 
 							Debug("Resending request with authentication: " + req.Headers["Authorization"]);
 
@@ -220,9 +225,9 @@ namespace Janus.Comms {
 				if(resp.Headers.ContainsKey("Set-Cookie")) {
 					String setCookie = resp.Headers["Set-Cookie"];
 					string[] cookies = setCookie.Split(';');
-					// Only the first Set-Cookie header value is seen, because the headers are a
+					// Only the last Set-Cookie header value is seen, because the headers are a
 					// dictionary keyed by name.
-					var cookiesDictionary = cookies.Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1].Replace(" ", "") : "");
+					var cookiesDictionary = cookies.Select(value => value.Split(new char[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1].Replace(" ", "") : "");
 					if(cookiesDictionary.ContainsKey("session_id")) {
 						SessionId = cookiesDictionary["session_id"];
 						Verbose("Session cookie set to " + SessionId);
@@ -329,7 +334,7 @@ namespace Janus.Comms {
 			String resData = GetRequest(url, null);
 
 			// ignore response code etc
-			if(resData != null && resData.Length > 0) {
+			if(resData != null && resData.Length > 0 && onReceivedFromNetwork != null) {
 				// Characters outside ASCII in the body become '?' when encoded again.
 				onReceivedFromNetwork(Encoding.ASCII.GetBytes(resData));
 			}
@@ -346,7 +351,7 @@ namespace Janus.Comms {
 					case "POST":
 						resData = PostRequest(msg.Url, msg.Data, msg.Headers);
 
-						if(resData != null && resData.Length > 0) {
+						if(resData != null && resData.Length > 0 && onReceivedFromNetwork != null) {
 							onReceivedFromNetwork(Encoding.ASCII.GetBytes(resData));
 						}
 						break;
@@ -354,7 +359,7 @@ namespace Janus.Comms {
 					case "PUT":
 						resData = PutRequest(msg.Url, msg.Data, msg.Headers);
 
-						if(resData != null && resData.Length > 0) {
+						if(resData != null && resData.Length > 0 && onReceivedFromNetwork != null) {
 							onReceivedFromNetwork(Encoding.ASCII.GetBytes(resData));
 						}
 						break;
@@ -362,7 +367,7 @@ namespace Janus.Comms {
 					case "GET":
 						resData = GetRequest(msg.Url, msg.Headers);
 
-						if(resData != null && resData.Length > 0) {
+						if(resData != null && resData.Length > 0 && onReceivedFromNetwork != null) {
 							onReceivedFromNetwork(Encoding.ASCII.GetBytes(resData));
 						}
 						break;
@@ -370,7 +375,7 @@ namespace Janus.Comms {
 					case "DELETE":
 						resData = DeleteRequest(msg.Url, msg.Headers);
 
-						if(resData != null && resData.Length > 0) {
+						if(resData != null && resData.Length > 0 && onReceivedFromNetwork != null) {
 							onReceivedFromNetwork(Encoding.ASCII.GetBytes(resData));
 						}
 						break;

@@ -5,8 +5,8 @@ using Crestron.SimplSharp.Net.Http;
 namespace Janus.Comms {
 	/// <summary>
 	/// Wraps one HTTPReq as a request on the shared client. Credentials, user agent, keep-alive and
-	/// accept are set on the client, so every request built here overwrites what the previous one
-	/// left there.
+	/// accept are set on the client, and reset for every request built here so none is left from the
+	/// previous one.
 	/// </summary>
 	class HTTPCrestronRequest : HTTPCommsRequest {
 		PrintDebug _debug;
@@ -38,6 +38,11 @@ namespace Janus.Comms {
 				_client.UserName = null;
 				_client.Password = null;
 			}
+
+			// User agent, keep-alive and accept start from their defaults; the headers below set them
+			_client.UserAgent = null;
+			_client.KeepAlive = false;
+			_client.Accept = null;
 
 			// Add headers
 			_debug("Request headers:");
@@ -79,9 +84,9 @@ namespace Janus.Comms {
 				response = e.Response;
 
 				// With no response there is nothing to hand back, so the failure is passed up as a
-				// comms exception with the inner cause.
+				// comms exception with the inner cause, or with this exception when it has none.
 				if(response == null)
-					throw new HTTPCommsException(null, e.InnerException);
+					throw new HTTPCommsException(null, e.InnerException ?? e);
 			}
 
 			return new HTTPCrestronResponse(_debug, this, response);

@@ -48,7 +48,7 @@ namespace Janus.Comms {
 					// Header lookup is case sensitive, so only these three spellings of
 					// Content-Type are checked.
 					if(Headers.TryGetValue("Content-Type", out contentType) || Headers.TryGetValue("Content-type", out contentType) || Headers.TryGetValue("content-type", out contentType)) {
-						Match m = Regex.Match(contentType, @"charset\s*=\s*([^;]+)");
+						Match m = Regex.Match(contentType, @"charset\s*=\s*""?([^;""]+)");
 
 						if(m.Success) {
 							string name = m.Groups[1].Value;
