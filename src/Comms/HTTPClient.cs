@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net.Http;
 using Janus.Timer;
 

@@ -1,5 +1,3 @@
-using System;
-using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net.Http;
 
 namespace Janus.Comms {

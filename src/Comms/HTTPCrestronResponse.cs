@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
-using Crestron.SimplSharp;
-using Crestron.SimplSharp.Net.Http;
 
 namespace Janus.Comms {
 	/// <summary>

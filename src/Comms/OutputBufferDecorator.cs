@@ -1,5 +1,4 @@
 using Crestron.SimplSharp;                          				// For Basic SIMPL# Classes
-using Janus.MessageHandler;
 
 namespace Janus.Comms
 {

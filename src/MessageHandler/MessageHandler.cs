@@ -1,6 +1,3 @@
-using Crestron.SimplSharp;                          				// For Basic SIMPL# Classes
-using Janus.Timer;
-
 namespace Janus.MessageHandler
 {
     /// <summary>
