@@ -20,7 +20,6 @@ namespace Janus.Comms {
 		bool TimeoutEnabled { set; }
 		ICrestronClientRequest NewRequest();
 		ICrestronClientResponse Dispatch(ICrestronClientRequest request);
-		void _debug(string str);
 	}
 
 	public interface ICrestronClientRequest {
